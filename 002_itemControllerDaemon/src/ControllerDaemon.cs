@@ -602,12 +602,12 @@ namespace item.ControllerDaemon
 
 		public void SendData(int SocketID, string message)
 		{
-			CommandServer.SendData(SocketID, message, EncodeWebSocketMessage(message));
+			CommandServer?.SendData(SocketID, message, EncodeWebSocketMessage(message));
 		}
 
 		public void SendDataToAll(string message)
 		{
-			CommandServer.SendDataToAll(message, EncodeWebSocketMessage(message));
+			CommandServer?.SendDataToAll(message, EncodeWebSocketMessage(message));
 		}
 		#endregion
 
@@ -1291,15 +1291,15 @@ namespace item.ControllerDaemon
 					ComObjectValue CurrentValue = await core.GetComObjectAsync(VarType);
 					switch (CurrentValue.ID)
 					{
-						case ComObjectType.FoxAxisType:
+						case ComObjectType.AXISTYPE:
 							AxisType axis = (AxisType)CurrentValue.GetValue<int>();
 							SendDataToAll(ASYNC + "V:" + IlmuSerial.ToString() + ":" + CurrentValue.Name + ":" + axis.ToString());
 							break;
-						case ComObjectType.BetriebsArt:
+						case ComObjectType.BETRIEBSART:
 							BetriebsArt bet = (BetriebsArt)CurrentValue.GetValue<uint>();
 							SendDataToAll(ASYNC + "V:" + IlmuSerial.ToString() + ":" + CurrentValue.Name + ":" + bet.ToString());
 							break;
-						case ComObjectType.RADIGetStatuswortMIL:
+						case ComObjectType.STATUSWORD:
 							StatusWord sw = (StatusWord)CurrentValue.GetValue<uint>();
 							SendDataToAll(ASYNC + "V:" + IlmuSerial.ToString() + ":" + CurrentValue.Name + ":" + sw.ToString());
 							break;
@@ -1367,7 +1367,7 @@ namespace item.ControllerDaemon
 						CurrentSubscription.IntervalInMS = Interval;
 					}
 					//subscribing to one of the registers that is already handled by the movement handler just updates the alwaysread interval  
-					if (VarType != ComObjectType.POS_ACTUAL && VarType != ComObjectType.SPEED_ACTUAL && VarType != ComObjectType.SOLL_POSITION)
+					if (VarType != ComObjectType.POSACTUAL && VarType != ComObjectType.SPEEDACTUAL && VarType != ComObjectType.SOLL_POSITION)
 						core.Subscribe(CurrentSubscription);
 					else if (Interval < core.AlwaysReadInterval)
 						core.AlwaysReadInterval = Interval;
@@ -1854,7 +1854,7 @@ namespace item.ControllerDaemon
 			IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 			if (core != null)
 			{
-				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MovePositionsReg, Math.Min(256, Math.Max(0, WP)), 0, 0, PositioningMode.Ignore, true);
+				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MovePositionsReg, Math.Min(256, Math.Max(0, WP)), 0, 0, PositioningMode.RIMO_AUTO_POS_MODE_IGNORE, true);
 				if (result == LogErrorCodes.NoError)
 					SendData(SocketID, ASYNC + "MOVETOWP:" + IlmuSerial + ":" + SUCCESS);
 				else
@@ -1871,7 +1871,7 @@ namespace item.ControllerDaemon
 			IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 			if (core != null)
 			{
-				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MoveOff, 0, 0, 0, PositioningMode.Ignore, true);
+				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MoveOff, 0, 0, 0, PositioningMode.RIMO_AUTO_POS_MODE_IGNORE, true);
 				if (result == LogErrorCodes.NoError)
 					SendData(SocketID, ASYNC + "STOP:" + IlmuSerial + ":" + SUCCESS);
 				else
@@ -1888,7 +1888,7 @@ namespace item.ControllerDaemon
 			IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 			if (core != null)
 			{
-				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MoveJogLinear, 0, 0, 0, PositioningMode.Ignore, true);
+				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MoveJogLinear, 0, 0, 0, PositioningMode.RIMO_AUTO_POS_MODE_IGNORE, true);
 				if (result == LogErrorCodes.NoError)
 					SendData(SocketID, ASYNC + "JOGBACK:" + IlmuSerial + ":" + SUCCESS);
 				else
@@ -1905,7 +1905,7 @@ namespace item.ControllerDaemon
 			IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 			if (core != null)
 			{
-				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MoveJogRotativ, 0, 0, 0, PositioningMode.Ignore, true);
+				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MoveJogRotativ, 0, 0, 0, PositioningMode.RIMO_AUTO_POS_MODE_IGNORE, true);
 				if (result == LogErrorCodes.NoError)
 					SendData(SocketID, ASYNC + "JOGFWD:" + IlmuSerial + ":" + SUCCESS);
 				else
@@ -1936,7 +1936,7 @@ namespace item.ControllerDaemon
 				IControllerCore core = GetControllerCoreBySerial(Pos.Key);
 				if (core != null && core.IsConnected)
 				{
-					posactual = await core.GetComObjectValueAsync<double>(ComObjectType.POS_ACTUAL);  //Aktuelle Position im Scanner     [mm]
+					posactual = await core.GetComObjectValueAsync<double>(ComObjectType.POSACTUAL);  //Aktuelle Position im Scanner     [mm]
 					swendlow = (await core.GetComObjectValueAsync<double>(ComObjectType.BAHN_SWENDE_LOW)) + 1.0;    //Koordinate des Unteren Softwareende bzw. Referenzpunktes [mm]
 					swendhigh = (await core.GetComObjectValueAsync<double>(ComObjectType.BAHN_SWENDE_HIGH)) - 1.0;  //Koordinate des Oberen Softwareende der Bahn   [mm]
 					endpos = (Math.Min(1.0, Math.Max(0.0, Pos.Value))) * (swendhigh - swendlow) + swendlow;
@@ -2130,15 +2130,15 @@ namespace item.ControllerDaemon
 					CurrentSubscription.LastUpdated = DateTime.UtcNow;
 					switch (e.ID)
 					{
-						case ComObjectType.FoxAxisType:
+						case ComObjectType.AXISTYPE:
 							AxisType axis = (AxisType)e.GetValue<int>();
 							SendDataToAll(ASYNC + "V:" + sender.SerialNumber + ":" + e.Name + ":" + axis.ToString());
 							break;
-						case ComObjectType.BetriebsArt:
+						case ComObjectType.BETRIEBSART:
 							BetriebsArt bet = (BetriebsArt)e.GetValue<uint>();
 							SendDataToAll(ASYNC + "V:" + sender.SerialNumber + ":" + e.Name + ":" + bet.ToString());
 							break;
-						case ComObjectType.RADIGetStatuswortMIL:
+						case ComObjectType.STATUSWORD:
 							StatusWord sw = (StatusWord)e.GetValue<uint>();
 							SendDataToAll(ASYNC + "V:" + sender.SerialNumber + ":" + e.Name + ":" + sw.ToString());
 							break;

@@ -77,13 +77,22 @@ namespace item.ControllerDaemon
             // most that many bytes to OnDataReceived.
             m_Buffer = new byte[client.ReceiveBufferSize];
 
-            // The first receive is posted before the constructor returns. A callback can therefore
-            // run before the caller has attached handlers, and data read that early is dropped,
-            // since the event is only raised when it has subscribers.
+            // Receiving starts only with StartReceiving, once the owner has attached its handlers,
+            // so no data is read before anyone listens.
             lock(SockedLock)
             {
                 m_SockClient = client;
                 m_SockClient.NoDelay = true;
+            }
+        }
+
+        /// <summary>
+        /// Posts the first receive of a server side client.
+        /// </summary>
+        public void StartReceiving()
+        {
+            lock(SockedLock)
+            {
                 m_SockClient.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(BeginReceive), m_SockClient);
             }
         }
@@ -138,12 +147,12 @@ namespace item.ControllerDaemon
 
 
                     if(OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Connected to server [{m_ID.ToString()}]: {ip}:{port}", EventType = LogType.INFO });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Connected to server [{m_ID.ToString()}]: {ip}:{port}", EventType = LogType.Info });
                 }
                 catch(Exception ex)
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Could not connect to server [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Could not connect to server [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
                 }
             }
         }
@@ -224,7 +233,7 @@ namespace item.ControllerDaemon
                 catch (Exception ex)
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
                     this.Disconnect();
                 }
             }
@@ -255,7 +264,7 @@ namespace item.ControllerDaemon
                 catch (Exception ex)
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
                     this.Disconnect();
                 }
             }
@@ -307,9 +316,14 @@ namespace item.ControllerDaemon
                 {
                     // Gets the amount of bytes recieved.
                     int recv = remote.EndReceive(ar);
-                    // A zero-byte read means the peer closed its side. No event is raised for it,
-                    // and the re-arm below keeps reading.
-                    if (recv > 0)
+                    // A zero-byte read means the peer closed its side, so the connection is closed
+                    // and OnClientDisconnect raised.
+                    if (recv == 0)
+                    {
+                        Disconnect();
+                        return;
+                    }
+                    else
                     {
                         // Raise the event.
                         if (OnDataReceived != null)

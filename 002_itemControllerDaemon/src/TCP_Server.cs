@@ -93,7 +93,7 @@ namespace item.ControllerDaemon
                 if (m_Port < 1)
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = "[TCP Server] Invalid port", EventType = LogType.ERROR });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = "[TCP Server] Invalid port", EventType = LogType.Error });
                     // The exception is caught below, logged again and rethrown, so an invalid port
                     // produces two log lines.
                     throw new Exception("[TCP Server] Invalid port.");
@@ -110,12 +110,12 @@ namespace item.ControllerDaemon
                 listener.BeginAccept(new AsyncCallback(BeginAccept), listener);
 
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Listening for clients on port: {m_Port.ToString()}", EventType = LogType.INFO });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Listening for clients on port: {m_Port.ToString()}", EventType = LogType.Info });
             }
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Exception on opening: {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Exception on opening: {ex.Message}", Exception = ex, EventType = LogType.Error });
 
                 // Rethrowing with "throw ex" resets the exception's stack trace to this line.
                 throw ex;
@@ -131,20 +131,21 @@ namespace item.ControllerDaemon
             {
                 if(listener != null)
                 {
-                    // The listener is closed first so the pending accept callback sees a null
-                    // listener and stops, before the clients are dropped.
-                    listener.Close();
+                    // The listener is cleared before it is closed, so the accept callback that the
+                    // close fires sees a null listener and stops, before the clients are dropped.
+                    Socket closing = listener;
                     listener = null;
+                    closing.Close();
                     Disconnect();
 
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Stopped listening for clients.", EventType = LogType.INFO });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Stopped listening for clients.", EventType = LogType.Info });
                 }
             }
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Exception on stopping: {ex.Message}", Exception = ex, EventType = LogType.WARNING });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Exception on stopping: {ex.Message}", Exception = ex, EventType = LogType.Warning });
 
                 throw ex;
             }
@@ -186,7 +187,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -211,7 +212,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -234,7 +235,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -256,7 +257,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -279,7 +280,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
             // Also returned for an unknown id, an out-of-range id or a closed connection.
             return false;
@@ -362,7 +363,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -387,7 +388,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -420,7 +421,7 @@ namespace item.ControllerDaemon
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -444,7 +445,7 @@ namespace item.ControllerDaemon
             catch(Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
         }
 
@@ -485,7 +486,7 @@ namespace item.ControllerDaemon
                     if (m_AcceptEnabled == false)
                     {
                         if (OnLogMessage != null)
-                            OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Denied client connect: server does not accept at this time.", EventType = LogType.WARNING });
+                            OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Denied client connect: server does not accept at this time.", EventType = LogType.Warning });
 
                         // Disconnect the socket.
                         DisconnectSocket(client);
@@ -499,8 +500,8 @@ namespace item.ControllerDaemon
                         {
                             try
                             {
-                                // The TCP_Client constructor already starts receiving. Data that
-                                // arrives before the handlers below are bound is dropped.
+                                // The TCP_Client starts receiving only after the handlers below
+                                // are bound and OnClientConnect was raised.
                                 clients.Add(i, new TCP_Client(client, i));
                             }
                             catch (Exception ex)
@@ -521,6 +522,7 @@ namespace item.ControllerDaemon
                             // Raise event.
                             if (OnClientConnect != null)
                                 OnClientConnect(clients[i], new TCPEventArgs(null, i, clients[i].RemoteEndPoint));
+                            clients[i].StartReceiving();
 
                             // Our job here is done.
                             break;
@@ -530,14 +532,14 @@ namespace item.ControllerDaemon
                 else // No more client accepts.
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Denied client connect: server full.", EventType = LogType.WARNING });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Denied client connect: server full.", EventType = LogType.Warning });
                     // Dont disconnect, but silent
                 }
             }
             catch (Exception ex)
             {
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.ERROR });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
             finally
             {
