@@ -235,7 +235,10 @@ namespace item.ControllerCore
 					if (index < 0 || index > 255)
 						result = LogErrorCodes.InvalidWaypoint;
 					else
-						result = Move(Waypoints[index]?.Endpos ?? 0.0, Waypoints[index]?.Speed ?? 0.0, Waypoints[index]?.PosMode ?? PositioningMode.RIMO_AUTO_POS_MODE_APPEND);
+					{
+						PositionInfo waypoint = Waypoints[index] ?? new PositionInfo() { Index = index };
+						result = Move(waypoint.Endpos, waypoint.Speed, waypoint.PosMode);
+					}
 				}
 				else
 					result = Move(Mode == MovementMode.MoveJogLinear ? 0.0 : Stroke, JogSpeed, PositioningMode.RIMO_AUTO_POS_MODE_PUSH);
