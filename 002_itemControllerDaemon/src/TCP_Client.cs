@@ -39,9 +39,8 @@ namespace item.ControllerDaemon
         {
             get
             {
-                if (m_SockClient == null) return false;
-
-                return m_SockClient.Connected;
+                // The field is read once, since Disconnect may clear it on another thread.
+                return m_SockClient?.Connected == true;
             }
         }
 
@@ -181,8 +180,7 @@ namespace item.ControllerDaemon
                 // Close the connection cleanly.
                 try
                 {
-                    // A socket that is no longer Connected is not closed here, only dropped from
-                    // the field.
+                    // A socket that is no longer Connected is not shut down, only closed below.
                     if (m_SockClient.Connected)
                     {
                         m_SockClient.Shutdown(SocketShutdown.Both);
@@ -194,8 +192,9 @@ namespace item.ControllerDaemon
                     }
                 }
                 catch (Exception) { }
+                m_SockClient.Close();
 
-                // The field is cleared even when closing threw. Later calls then return early,
+                // The field is cleared even when shutting down threw. Later calls then return early,
                 // which makes a second Disconnect a no-op that raises no event.
                 m_SockClient = null;
 
@@ -312,6 +311,8 @@ namespace item.ControllerDaemon
             {
                 // Getting the socket object.
                 Socket remote = (Socket)ar.AsyncState;
+                // A receive of a socket that Connect has since replaced leaves the new one alone.
+                if (remote != m_SockClient) return;
                 try
                 {
                     // Gets the amount of bytes recieved.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -9,8 +10,8 @@ using item.Logger;
 namespace item.ControllerDaemon
 {
     /// <summary>
-    /// Listening server that keeps its connected clients in a list sorted by id. The list is read
-    /// and changed from accept, receive and send callbacks on pool threads without a lock.
+    /// Listening server that keeps its connected clients by id. The accept, receive and send callbacks
+    /// on pool threads read and change them at the same time, so they are kept in a concurrent dictionary.
     /// </summary>
     public class TCP_Server
     {
@@ -44,7 +45,7 @@ namespace item.ControllerDaemon
         /// Key is the socket id. Ids are the lowest free non-negative numbers, so ids are reused
         /// after a disconnect.
         /// </summary>
-        SortedList<int, TCP_Client> clients = new SortedList<int, TCP_Client>();
+        ConcurrentDictionary<int, TCP_Client> clients = new ConcurrentDictionary<int, TCP_Client>();
 
         /// <summary>
         /// Gets the number of current connections
@@ -447,6 +448,11 @@ namespace item.ControllerDaemon
                 if (OnLogMessage != null)
                     OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] {ex.Message}", Exception = ex, EventType = LogType.Error });
             }
+            finally
+            {
+                // A socket that is no longer connected, or whose shutdown threw, is closed too.
+                socket.Close();
+            }
         }
 
         /// <summary>
@@ -502,10 +508,11 @@ namespace item.ControllerDaemon
                             {
                                 // The TCP_Client starts receiving only after the handlers below
                                 // are bound and OnClientConnect was raised.
-                                clients.Add(i, new TCP_Client(client, i));
+                                clients.TryAdd(i, new TCP_Client(client, i));
                             }
                             catch (Exception ex)
                             {
+                                client.Close();
                                 // After StopServer the exception is swallowed, and the clients[i]
                                 // lookup that follows then throws for the missing key. That is
                                 // caught and logged by the outer catch.
@@ -533,7 +540,8 @@ namespace item.ControllerDaemon
                 {
                     if (OnLogMessage != null)
                         OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Denied client connect: server full.", EventType = LogType.Warning });
-                    // Dont disconnect, but silent
+                    // Disconnect the socket, so the peer is not left waiting.
+                    DisconnectSocket(client);
                 }
             }
             catch (Exception ex)
@@ -543,8 +551,13 @@ namespace item.ControllerDaemon
             }
             finally
             {
-                // Start the next begin accept (since it's 1 time usage)
-                listener.BeginAccept(new AsyncCallback(BeginAccept), listener);
+                // Start the next begin accept (since it's 1 time usage), unless StopServer has
+                // cleared or closed the listener meanwhile.
+                try
+                {
+                    listener?.BeginAccept(new AsyncCallback(BeginAccept), listener);
+                }
+                catch (ObjectDisposedException) { }
             }
         }
 
@@ -558,7 +571,7 @@ namespace item.ControllerDaemon
             // Remove the client from the list.
             if (clients.ContainsKey(e.SocketID))
             {
-                clients.Remove(e.SocketID);
+                clients.TryRemove(e.SocketID, out _);
             }
 
             // called to warn caller!

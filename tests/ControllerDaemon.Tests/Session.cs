@@ -16,22 +16,40 @@ namespace item.ControllerDaemon.Tests
 	/// </summary>
 	public sealed class Session : IDisposable
 	{
-		private readonly ControllerDaemon Daemon = new ControllerDaemon();
+		private readonly ControllerDaemon Daemon;
 		private readonly Thread Runner;
 		private readonly int Port;
+		private readonly IPAddress Local = IPAddress.Loopback;
 		private TcpClient Client;
 		private string Pending = "";
 		public NetworkStream Stream;
 
 		public Session()
 		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			Port = FreePort();
+			Daemon = new ControllerDaemon();
 			Runner = new Thread(() => Daemon.Run(new[] { "port=" + Port, "log=1" }));
 			Runner.Start();
 			Connect();
+		}
+
+		/// <summary>
+		/// Another client of the daemon of Other, connecting from LocalAddress, an address of this machine.
+		/// </summary>
+		public Session(Session Other, string LocalAddress)
+		{
+			Port = Other.Port;
+			Local = IPAddress.Parse(LocalAddress);
+			Connect();
+		}
+
+		public static int FreePort()
+		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			return port;
 		}
 
 		/// <summary>
@@ -41,11 +59,12 @@ namespace item.ControllerDaemon.Tests
 		{
 			Client?.Close();
 			Client = null;
-			for (int i = 0; Client == null; i++)
+			for (int i = 0; Client?.Connected != true; i++)
 			{
 				try
 				{
-					Client = new TcpClient("127.0.0.1", Port);
+					Client = new TcpClient(new IPEndPoint(Local, 0));
+					Client.Connect(IPAddress.Loopback, Port);
 				}
 				catch (SocketException) when (i < 50)
 				{
@@ -128,8 +147,8 @@ namespace item.ControllerDaemon.Tests
 		public void Dispose()
 		{
 			Client.Close();
-			Daemon.Stop();
-			Runner.Join();
+			Daemon?.Stop();
+			Runner?.Join();
 		}
 	}
 }
