@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -28,14 +29,14 @@ namespace item.ControllerDaemon
 		//Script Mode
 		private bool ScriptEntryMode = false;
 		private bool DeleteQueue = false;
+		private SocketInfo ScriptSocket = null;
 
 		//State Info
-		private Dictionary<int, SocketInfo> Connections = new Dictionary<int, SocketInfo>();
+		private ConcurrentDictionary<int, SocketInfo> Connections = new ConcurrentDictionary<int, SocketInfo>();
 		private Dictionary<EndPoint, DateTime> AccessGranted = new Dictionary<EndPoint, DateTime>();
 		private List<SubscriptionRequestEx> Subscriptions = new List<SubscriptionRequestEx>();
 		private Dictionary<uint, string> ConnectionURL = new Dictionary<uint, string>();
 		private List<string> VariableList = new List<string>() { "ERRORS", "STATUSWORD", "BETRIEBSART", "MOVEMENTSTATUS", "POSACTUAL", "SPEEDACTUAL", "TORQUEACTUAL", "CURRENTACTUAL", "WIRKLEISTUNGACTUAL", "BLINDSTROMACTUAL", "AXISTYPE", "NAME", "DIGITALINPUTS", "DIGITALOUTPUTS", "TEMPMOTOR", "TEMPLEISTUNG", "TEMPKONDENSATOR", "PRODNOMOTOR", "PRODNOLINEARUNIT", "PRODNOGEARBOX", "PRODNOLIMITSWITCH", "I2TENDSTUFE", "I2TMOTOR", "I2TPFC", "I2TBREMSCHOPPER" };
-		private string CommandBuild = "";
 
 		//Messages 
 		private const string BADREQUEST = "400 BAD REQUEST\r\n";
@@ -49,6 +50,7 @@ namespace item.ControllerDaemon
 		//Lockers
 		private object ControllerCoreLocker = new object();
 		private object ConnectionURLLocker = new object();
+		private object SubscriptionsLocker = new object();
 
 		public void Run(string[] args)
 		{
@@ -332,12 +334,12 @@ namespace item.ControllerDaemon
 
 		void CommandServer_OnClientDisconnect(object sender, TCPEventArgs e)
 		{
-			Connections.Remove(e.SocketID);
+			Connections.TryRemove(e.SocketID, out _);
 		}
 
 		void CommandServer_OnClientConnect(object sender, TCPEventArgs e)
 		{
-			Connections.Add(e.SocketID, new SocketInfo() { SocketID = e.SocketID });
+			Connections[e.SocketID] = new SocketInfo() { SocketID = e.SocketID };
 		}
 		void CommandServer_OnLogMessage(object sender, LogMessageEventArgs e)
 		{
@@ -383,29 +385,30 @@ namespace item.ControllerDaemon
 					return;
 				}
 			}
-			CommandBuild += msg;
+			SocketInfo Info = Connections[e.SocketID];
+			Info.CommandBuild += msg;
 
 
 			//get the index of the first occurrance of an line end character
-			int Index = CommandBuild.IndexOf("\r\n");
+			int Index = Info.CommandBuild.IndexOf("\r\n");
 			while (Index >= 0)
 			{
 				//detect empty command lines
 				if (Index > 0)
 				{
 					//get the command
-					string text = CommandBuild.Substring(0, Index);
+					string text = Info.CommandBuild.Substring(0, Index);
 
 					//remove the command from the build cache
-					if (CommandBuild.Length > 2)
-						CommandBuild = CommandBuild.Substring(Index + 2);
+					if (Info.CommandBuild.Length > 2)
+						Info.CommandBuild = Info.CommandBuild.Substring(Index + 2);
 					else
-						CommandBuild = "";
+						Info.CommandBuild = "";
 
 					//get the index of the first occurrance of an line end character
-					Index = CommandBuild.IndexOf("\r\n");
+					Index = Info.CommandBuild.IndexOf("\r\n");
 
-					if (ScriptEntryMode)
+					if (ScriptEntryMode && ScriptSocket == Info)
 					{
 						if (!text.ToUpper().StartsWith("ENDSCRIPT"))
 						{
@@ -416,7 +419,7 @@ namespace item.ControllerDaemon
 							ScriptEntryMode = false;
 							ScriptCode += "ENDSCRIPT\r\n";
 							Command_StartScript(e.SocketID, ScriptILMUSerial, ScriptCode);
-							CommandBuild = "";
+							Info.CommandBuild = "";
 							Index = -1;
 						}
 						continue;
@@ -446,14 +449,14 @@ namespace item.ControllerDaemon
 					if (!ExecuteScriptCommand(e.SocketID, CommandInfo, e.Endpoint))
 					{
 						SendData(e.SocketID, BADREQUEST + COMMANDS);
-						CommandBuild = "";
+						Info.CommandBuild = "";
 						return;
 					}
 
 					if (DeleteQueue)
 					{
 						DeleteQueue = false;
-						CommandBuild = "";
+						Info.CommandBuild = "";
 						return;
 					}
 				}
@@ -461,13 +464,13 @@ namespace item.ControllerDaemon
 				{
 					//if the line was empty, remove it and find the next line.
 					//remove the command from the build cache
-					if (CommandBuild.Length > 2)
-						CommandBuild = CommandBuild.Substring(Index + 2);
+					if (Info.CommandBuild.Length > 2)
+						Info.CommandBuild = Info.CommandBuild.Substring(Index + 2);
 					else
-						CommandBuild = "";
+						Info.CommandBuild = "";
 
 					//get the index of the first occurrance of an line end character
-					Index = CommandBuild.IndexOf("\r\n");
+					Index = Info.CommandBuild.IndexOf("\r\n");
 
 					SendData(e.SocketID, SUCCESS + "\r\n" + COMMANDS);
 				}
@@ -624,9 +627,9 @@ namespace item.ControllerDaemon
 						if (CommandInfo.Length < 2)
 							throw new Exception("Format Exception");
 
-						if (!uint.TryParse(CommandInfo[1], out ScriptILMUSerial))
+						if (!uint.TryParse(CommandInfo[1], out uint IlmuSerial))
 							throw new Exception("Format Exception");
-						Command_ExecuteScript(SourceID, ScriptILMUSerial);
+						Command_ExecuteScript(SourceID, IlmuSerial);
 					}
 					catch
 					{
@@ -1252,6 +1255,7 @@ namespace item.ControllerDaemon
 			if (core != null)
 			{
 				ScriptEntryMode = true;
+				ScriptSocket = Connections[SocketID];
 				ScriptCode = "STARTSCRIPT\r\n";
 				SendData(SocketID, SUCCESS + " entered script mode");
 			}
@@ -1283,7 +1287,7 @@ namespace item.ControllerDaemon
 
 		private async void Command_GetVariable(int SocketID, uint IlmuSerial, string Variable)
 		{
-			if (Enum.TryParse(Variable, out ComObjectType VarType))
+			if (Enum.TryParse(Variable, true, out ComObjectType VarType))
 			{
 				IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 				if (core != null)
@@ -1295,7 +1299,7 @@ namespace item.ControllerDaemon
 							AxisType axis = (AxisType)CurrentValue.GetValue<int>();
 							SendDataToAll(ASYNC + "V:" + IlmuSerial.ToString() + ":" + CurrentValue.Name + ":" + axis.ToString());
 							break;
-						case ComObjectType.BETRIEBSART:
+						case ComObjectType.BetriebsArt:
 							BetriebsArt bet = (BetriebsArt)CurrentValue.GetValue<uint>();
 							SendDataToAll(ASYNC + "V:" + IlmuSerial.ToString() + ":" + CurrentValue.Name + ":" + bet.ToString());
 							break;
@@ -1351,20 +1355,24 @@ namespace item.ControllerDaemon
 					SendData(SocketID, GONE + "ILMU SERIAL not valid");
 				}
 			}
-			else if (Enum.TryParse(Variable, out ComObjectType VarType))
+			else if (Enum.TryParse(Variable, true, out ComObjectType VarType))
 			{
 				IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 				if (core != null)
 				{
-					SubscriptionRequestEx CurrentSubscription = Subscriptions.Where(x => x.ComObject == VarType && x.IlmuSerial == IlmuSerial).FirstOrDefault();
-					if (CurrentSubscription == null)
+					SubscriptionRequestEx CurrentSubscription;
+					lock (SubscriptionsLocker)
 					{
-						CurrentSubscription = new SubscriptionRequestEx() { ComObject = VarType, SendHistory = false, IntervalInMS = Interval, IlmuSerial = IlmuSerial };
-						Subscriptions.Add(CurrentSubscription);
-					}
-					else
-					{
-						CurrentSubscription.IntervalInMS = Interval;
+						CurrentSubscription = Subscriptions.Where(x => x.ComObject == VarType && x.IlmuSerial == IlmuSerial).FirstOrDefault();
+						if (CurrentSubscription == null)
+						{
+							CurrentSubscription = new SubscriptionRequestEx() { ComObject = VarType, SendHistory = false, IntervalInMS = Interval, IlmuSerial = IlmuSerial };
+							Subscriptions.Add(CurrentSubscription);
+						}
+						else
+						{
+							CurrentSubscription.IntervalInMS = Interval;
+						}
 					}
 					//subscribing to one of the registers that is already handled by the movement handler just updates the alwaysread interval  
 					if (VarType != ComObjectType.POSACTUAL && VarType != ComObjectType.SPEEDACTUAL && VarType != ComObjectType.SOLL_POSITION)
@@ -1412,12 +1420,15 @@ namespace item.ControllerDaemon
 					SendData(SocketID, GONE + "ILMU SERIAL not valid");
 				}
 			}
-			else if (Enum.TryParse(Variable, out ComObjectType VarType))
+			else if (Enum.TryParse(Variable, true, out ComObjectType VarType))
 			{
-				SubscriptionRequestEx CurrentSubscription = Subscriptions.Where(x => x.ComObject == VarType && x.IlmuSerial == IlmuSerial).FirstOrDefault();
-				if (CurrentSubscription != null)
+				lock (SubscriptionsLocker)
 				{
-					Subscriptions.Remove(CurrentSubscription);
+					SubscriptionRequestEx CurrentSubscription = Subscriptions.Where(x => x.ComObject == VarType && x.IlmuSerial == IlmuSerial).FirstOrDefault();
+					if (CurrentSubscription != null)
+					{
+						Subscriptions.Remove(CurrentSubscription);
+					}
 				}
 				IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 				if (core != null)
@@ -1443,7 +1454,7 @@ namespace item.ControllerDaemon
 			foreach (var e in commandInfo)
 			{
 				if (e == "USB") usb = true;
-				else if (e == "SERIAL") usb = true;
+				else if (e == "SERIAL") serial = true;
 				else if (e == "ALL")
 				{
 					usb = true;
@@ -1854,7 +1865,7 @@ namespace item.ControllerDaemon
 			IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 			if (core != null)
 			{
-				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MovePositionsReg, Math.Min(256, Math.Max(0, WP)), 0, 0, PositioningMode.RIMO_AUTO_POS_MODE_IGNORE, true);
+				LogErrorCodes result = await core.SendMovementCommandToControllerAsync(MovementMode.MovePositionsReg, Math.Min(255, Math.Max(0, WP)), 0, 0, PositioningMode.RIMO_AUTO_POS_MODE_IGNORE, true);
 				if (result == LogErrorCodes.NoError)
 					SendData(SocketID, ASYNC + "MOVETOWP:" + IlmuSerial + ":" + SUCCESS);
 				else
@@ -2122,7 +2133,11 @@ namespace item.ControllerDaemon
 		private void ControllerCore_RegisterChanged(IControllerCore sender, ComObjectValue e)
 		{
 
-			SubscriptionRequestEx CurrentSubscription = Subscriptions.Where(x => x.ComObject == e.ID && x.IlmuSerial == sender.SerialNumber).FirstOrDefault();
+			SubscriptionRequestEx CurrentSubscription;
+			lock (SubscriptionsLocker)
+			{
+				CurrentSubscription = Subscriptions.Where(x => x.ComObject == e.ID && x.IlmuSerial == sender.SerialNumber).FirstOrDefault();
+			}
 			if (CurrentSubscription != null)
 			{
 				if ((DateTime.UtcNow - CurrentSubscription.LastUpdated).TotalMilliseconds > CurrentSubscription.IntervalInMS)
@@ -2134,7 +2149,7 @@ namespace item.ControllerDaemon
 							AxisType axis = (AxisType)e.GetValue<int>();
 							SendDataToAll(ASYNC + "V:" + sender.SerialNumber + ":" + e.Name + ":" + axis.ToString());
 							break;
-						case ComObjectType.BETRIEBSART:
+						case ComObjectType.BetriebsArt:
 							BetriebsArt bet = (BetriebsArt)e.GetValue<uint>();
 							SendDataToAll(ASYNC + "V:" + sender.SerialNumber + ":" + e.Name + ":" + bet.ToString());
 							break;

@@ -24,5 +24,10 @@ namespace item.ControllerDaemon
         /// A dictionary of change events the client is subscribed to
         /// </summary>
         public Dictionary<ComObjectType, SubscriptionRequest> SubscribedComObjects = new Dictionary<ComObjectType, SubscriptionRequest>();
+
+        /// <summary>
+        /// The received text that does not end in a complete command line yet
+        /// </summary>
+        public string CommandBuild = "";
     }
 }

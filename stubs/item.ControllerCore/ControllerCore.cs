@@ -354,7 +354,7 @@ namespace item.ControllerCore
 					case ComObjectType.BAHN_SWENDE_LOW: value = 0.0; break;
 					case ComObjectType.BAHN_SWENDE_HIGH: value = Stroke; break;
 					case ComObjectType.STATUSWORD: value = (uint)status; break;
-					case ComObjectType.BETRIEBSART: value = (uint)(Enabled ? BetriebsArt.Positioning : BetriebsArt.Off); break;
+					case ComObjectType.BetriebsArt: value = (uint)(Enabled ? BetriebsArt.Positioning : BetriebsArt.Off); break;
 					case ComObjectType.AXISTYPE: value = (int)AxisType.Linear; break;
 					case ComObjectType.NAME: value = Name; break;
 					case ComObjectType.MOVEMENTSTATUS: value = MovementStatus; break;

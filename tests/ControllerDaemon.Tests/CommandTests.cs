@@ -15,6 +15,7 @@ namespace item.ControllerDaemon.Tests
 		[Fact]
 		public void HelpEmptyLineAndUnknownCommand()
 		{
+			File.Delete("config/ControllerDaemon.config");
 			using Session s = new Session();
 			Assert.Equal("200 OK", s.Ask("HELP", "200"));
 			Assert.StartsWith(CommandList, s.Expect("Commands"));
@@ -32,6 +33,8 @@ namespace item.ControllerDaemon.Tests
 			Thread.Sleep(200);
 			s.Stream.Write(Encoding.ASCII.GetBytes("LI"));
 			Thread.Sleep(200);
+			using Session other = new Session(s, "127.0.0.2");
+			Assert.Equal("400 BAD REQUEST", other.Ask("FOO", "4"));
 			s.Send("ST");
 			Assert.Equal("200 OK", s.Expect("200"));
 			Assert.Equal("200 OK", s.Expect("200"));
@@ -60,6 +63,13 @@ namespace item.ControllerDaemon.Tests
 				Assert.Equal("403 NO PERMISSION", s.Ask("LOGIN root wrong", "4"));
 				Assert.Equal("200 OK", s.Ask("LOGIN root secret", "200"));
 				Assert.Equal("200 OK", s.Ask("LIST", "200"));
+				s.Ready();
+				Assert.Equal("200 OK entered script mode", s.Ask("STARTSCRIPT 2846", "200"));
+				using Session other = new Session(s, "127.0.0.2");
+				Assert.Equal("403 NO PERMISSION", other.Ask("PRINT INJECTED", "4"));
+				Assert.Equal("200 OK uploaded to ILMU: 2846", s.Ask("ENDSCRIPT", "200"));
+				Assert.Equal("STARTSCRIPT", s.Expect("STARTSCRIPT"));
+				Assert.Equal("ENDSCRIPT", s.Expect(""));
 			}
 			finally
 			{
