@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace item.ControllerDaemon {
 	class Program {
-		private static ControllerDaemon dll;
+		private static ControllerDaemon daemon;
 
 
 		public static async Task Main( string[] args ) {
@@ -12,12 +12,12 @@ namespace item.ControllerDaemon {
 			AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 			Console.CancelKeyPress += Console_CancelKeyPress;
 
-			dll = new ControllerDaemon();
-			dll.Run(args);
+			daemon = new ControllerDaemon();
+			daemon.Run(args);
 		}
 
 		private static void Console_CancelKeyPress( object sender, ConsoleCancelEventArgs e ) {
-			dll.Stop();
+			daemon.Stop();
 			// Setting Cancel keeps the process alive after Ctrl+C so Stop can finish its shutdown
 			// instead of being cut off.
 			e.Cancel = true;
@@ -25,7 +25,7 @@ namespace item.ControllerDaemon {
 
 
 		private static void CurrentDomain_ProcessExit( object sender, EventArgs e ) {
-			dll.Stop();
+			daemon.Stop();
 		}
 	}
 }

@@ -446,7 +446,7 @@ namespace item.ControllerDaemon
 						continue;
 					}
 
-					if (!ExecuteScriptCommand(e.SocketID, CommandInfo, e.Endpoint))
+					if (!ExecuteCommand(e.SocketID, CommandInfo, e.Endpoint))
 					{
 						SendData(e.SocketID, BADREQUEST + COMMANDS);
 						Info.CommandBuild = "";
@@ -616,7 +616,7 @@ namespace item.ControllerDaemon
 
 		#region Command Handling
 
-		private bool ExecuteScriptCommand(int SourceID, string[] CommandInfo, EndPoint e)
+		private bool ExecuteCommand(int SourceID, string[] CommandInfo, EndPoint e)
 		{
 			switch (CommandInfo[0])
 			{
@@ -1991,13 +1991,13 @@ namespace item.ControllerDaemon
 			IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 			if (core != null)
 			{
-				PositionInfo g = await core.ReadPositionAsync(WPIndex);
+				PositionInfo waypoint = await core.ReadPositionAsync(WPIndex);
 				string mode = "A";
-				if (g.PosMode == PositioningMode.RIMO_AUTO_POS_MODE_IGNORE)
+				if (waypoint.PosMode == PositioningMode.RIMO_AUTO_POS_MODE_IGNORE)
 					mode = "I";
-				else if (g.PosMode == PositioningMode.RIMO_AUTO_POS_MODE_PUSH)
+				else if (waypoint.PosMode == PositioningMode.RIMO_AUTO_POS_MODE_PUSH)
 					mode = "R";
-				SendData(SocketID, ASYNC + "GETWP:" + g.Index + ":" + g.Endpos.ToString("0.0", CultureInfo.InvariantCulture) + ":" + g.Speed.ToString("0.0", CultureInfo.InvariantCulture) + ":" + g.Accel.ToString("0.0", CultureInfo.InvariantCulture) + ":" + mode + ":" + g.Successor1 + ":" + g.Successor2);
+				SendData(SocketID, ASYNC + "GETWP:" + waypoint.Index + ":" + waypoint.Endpos.ToString("0.0", CultureInfo.InvariantCulture) + ":" + waypoint.Speed.ToString("0.0", CultureInfo.InvariantCulture) + ":" + waypoint.Accel.ToString("0.0", CultureInfo.InvariantCulture) + ":" + mode + ":" + waypoint.Successor1 + ":" + waypoint.Successor2);
 			}
 			else
 			{

@@ -7,7 +7,7 @@ using item.Logger;
 namespace item.ControllerDaemon
 {
     /// <summary>
-    /// One connection, either accepted by TCP_Server or opened outward with Connect. SockedLock
+    /// One connection, either accepted by TCP_Server or opened outward with Connect. SocketLock
     /// guards the socket; every public call, send callback and receive callback takes it.
     /// </summary>
     public class TCP_Client
@@ -63,7 +63,7 @@ namespace item.ControllerDaemon
         public bool IsWebSocket { get; set; }
 
 
-        private object SockedLock = new object();
+        private object SocketLock = new object();
         /// <summary>
         /// Creates a new TCP_Client server side.
         /// </summary>
@@ -78,7 +78,7 @@ namespace item.ControllerDaemon
 
             // Receiving starts only with StartReceiving, once the owner has attached its handlers,
             // so no data is read before anyone listens.
-            lock(SockedLock)
+            lock(SocketLock)
             {
                 m_SockClient = client;
                 m_SockClient.NoDelay = true;
@@ -90,9 +90,9 @@ namespace item.ControllerDaemon
         /// </summary>
         public void StartReceiving()
         {
-            lock(SockedLock)
+            lock(SocketLock)
             {
-                m_SockClient.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(BeginReceive), m_SockClient);
+                m_SockClient.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), m_SockClient);
             }
         }
 
@@ -128,7 +128,7 @@ namespace item.ControllerDaemon
         /// <param name="port">Port</param>
         public void Connect(string ip, int port)
         {
-            lock(SockedLock)
+            lock(SocketLock)
             {
                 // Reusing an instance drops the old socket silently first, so the owner gets no
                 // OnClientDisconnect for the old connection.
@@ -142,7 +142,7 @@ namespace item.ControllerDaemon
                 try
                 {
                     m_SockClient.Connect(ip, port);
-                    m_SockClient.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(BeginReceive), m_SockClient);
+                    m_SockClient.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), m_SockClient);
 
 
                     if(OnLogMessage != null)
@@ -170,7 +170,7 @@ namespace item.ControllerDaemon
         /// <param name="silent">Do not trigger events if set</param>
         public void Disconnect(bool silent)
         {
-            lock(SockedLock)
+            lock(SocketLock)
             {
                 if (m_SockClient == null) return;
 
@@ -213,8 +213,8 @@ namespace item.ControllerDaemon
         public void Send(byte[] value)
         {
             // Only the start of the send happens under the lock. The byte count is reported later
-            // on another thread through SendData.
-            lock(SockedLock)
+            // on another thread through SendCallback.
+            lock(SocketLock)
             {
                 try
                 {
@@ -222,7 +222,7 @@ namespace item.ControllerDaemon
                     // nothing is logged.
                     if (m_SockClient != null && m_SockClient.Connected)
                     {
-                        m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
+                        m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendCallback), m_SockClient);
                     }
                 }
                 catch (SocketException) // They are no longer connected - not a fail
@@ -244,7 +244,7 @@ namespace item.ControllerDaemon
         /// <param name="message">Message string to send.</param>
         public void Send(string message)
         {
-            lock(SockedLock)
+            lock(SocketLock)
             {
                 try
                 {
@@ -253,7 +253,7 @@ namespace item.ControllerDaemon
                         // ASCII encoding turns every non-ASCII character into '?'. Unlike the
                         // server's string sends, this overload adds no line ending.
                         byte[] value = Encoding.ASCII.GetBytes(message);
-                        m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendData), m_SockClient);
+                        m_SockClient.BeginSend(value, 0, value.Length, SocketFlags.None, new AsyncCallback(SendCallback), m_SockClient);
                     }
                 }
                 catch (SocketException) // They are no longer connected - not a fail
@@ -270,14 +270,14 @@ namespace item.ControllerDaemon
         }
 
         /// <summary>
-        /// Send data on a new thread.
+        /// Ends a send, on a pool thread.
         /// </summary>
         /// <param name="iar"></param>
-        private void SendData(IAsyncResult iar)
+        private void SendCallback(IAsyncResult iar)
         {
             // This runs on a pool thread. Any failure ending the send, including a closed socket,
             // is treated as a lost connection.
-            lock(SockedLock)
+            lock(SocketLock)
             {
                 // Getting the socket object.
                 try
@@ -300,14 +300,14 @@ namespace item.ControllerDaemon
         }
         
         /// <summary>
-        /// Sets up a recieve on a new thread.
+        /// Ends a receive, on a pool thread, and sets up the next one.
         /// </summary>
         /// <param name="ar"></param>
-        private void BeginReceive(IAsyncResult ar)
+        private void ReceiveCallback(IAsyncResult ar)
         {
             // The receive callback holds the lock while it raises OnDataReceived. A handler that
             // blocks therefore stalls sends and disconnects on this client.
-            lock(SockedLock)
+            lock(SocketLock)
             {
                 // Getting the socket object.
                 Socket remote = (Socket)ar.AsyncState;
@@ -338,7 +338,7 @@ namespace item.ControllerDaemon
                     }
 
                     // This is so that we keep accepting new data, always wait for more data.
-                    remote.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(BeginReceive), remote);
+                    remote.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), remote);
                 }
                 catch (Exception)
                 {

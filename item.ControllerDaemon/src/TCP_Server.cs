@@ -108,7 +108,7 @@ namespace item.ControllerDaemon
 
                 listener.Bind(new IPEndPoint(m_IPAddress, m_Port));
                 listener.Listen(m_MaxConn);
-                listener.BeginAccept(new AsyncCallback(BeginAccept), listener);
+                listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
 
                 if (OnLogMessage != null)
                     OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Listening for clients on port: {m_Port.ToString()}", EventType = LogType.Info });
@@ -459,7 +459,7 @@ namespace item.ControllerDaemon
         /// New connection recieved.
         /// </summary>
         /// <param name="ar"></param>
-        private void BeginAccept(IAsyncResult ar)
+        private void AcceptCallback(IAsyncResult ar)
         {
             // After StopServer the closed listener fires this callback once more. The early return
             // keeps finally from re-arming the accept on a null listener.
@@ -555,7 +555,7 @@ namespace item.ControllerDaemon
                 // cleared or closed the listener meanwhile.
                 try
                 {
-                    listener?.BeginAccept(new AsyncCallback(BeginAccept), listener);
+                    listener?.BeginAccept(new AsyncCallback(AcceptCallback), listener);
                 }
                 catch (ObjectDisposedException) { }
             }
