@@ -165,14 +165,12 @@ namespace item.ControllerDaemon
 
 		static private double GetEstimatedTimeToMove(double Velocity, double CurrentVelocity, double Accel, double Distance)
 		{
-			double result = 2.0 * ((Velocity - CurrentVelocity) / Accel) + Distance / Velocity - ((Velocity * Velocity - CurrentVelocity * CurrentVelocity) / (Velocity * Accel));
-			return result;
+			return 2.0 * ((Velocity - CurrentVelocity) / Accel) + Distance / Velocity - ((Velocity * Velocity - CurrentVelocity * CurrentVelocity) / (Velocity * Accel));
 		}
 
 		static private double GetNeededVelocity(double TimeToSpent, double CurrentVelocity, double Accel, double Distance)
 		{
-			double result = CurrentVelocity + 0.5 * Accel * TimeToSpent + (-(Math.Abs(Accel) / Accel) * Math.Sqrt(Math.Pow(0.5 * Accel * TimeToSpent + CurrentVelocity, 2) - CurrentVelocity * CurrentVelocity - Distance * Accel));
-			return result;
+			return CurrentVelocity + 0.5 * Accel * TimeToSpent + (-(Math.Abs(Accel) / Accel) * Math.Sqrt(Math.Pow(0.5 * Accel * TimeToSpent + CurrentVelocity, 2) - CurrentVelocity * CurrentVelocity - Distance * Accel));
 		}
 
 		#endregion
@@ -194,25 +192,18 @@ namespace item.ControllerDaemon
 
 		private IControllerCore GetControllerCoreBySerial(uint IlmuSerial)
 		{
-			IControllerCore result = null;
-
 			lock (ControllerCoreLocker)
 			{
-				result = (from x in ControllerCores where x.SerialNumber == IlmuSerial select x).FirstOrDefault();
+				return (from x in ControllerCores where x.SerialNumber == IlmuSerial select x).FirstOrDefault();
 			}
-
-			return result;
 		}
 
 		private IControllerCore GetControllerCoreByConnectInfo(ConnectionURL ConnectInfo)
 		{
-			IControllerCore result = null;
-
 			lock (ControllerCoreLocker)
 			{
-				result = (from x in ControllerCores where x.ConnectInfo == ConnectInfo select x).FirstOrDefault();
+				return (from x in ControllerCores where x.ConnectInfo == ConnectInfo select x).FirstOrDefault();
 			}
-			return result;
 		}
 
 		#endregion
@@ -325,7 +316,7 @@ namespace item.ControllerDaemon
 					break;
 			}
 			if (Config.LogLevel <= (int)_EventType && ReportToUser)
-				Console.WriteLine(DateTime.UtcNow.ToString("dd.MM.yyyy HH:mm:ss") + " " + (_EventType.ToString().ToString().PadRight(7)) + " " + _Message);
+				Console.WriteLine(DateTime.UtcNow.ToString("dd.MM.yyyy HH:mm:ss") + " " + (_EventType.ToString().PadRight(7)) + " " + _Message);
 		}
 
 		#endregion
@@ -565,7 +556,7 @@ namespace item.ControllerDaemon
 				fullLength = message.Length + 2;
 				bytesFormatted = new byte[fullLength];
 				bytesFormatted[0] = 129;
-				bytesFormatted[1] = byte.Parse(message.Length.ToString());
+				bytesFormatted[1] = (byte)message.Length;
 			}
 			else if (message.Length >= 126 && message.Length <= 65535)
 			{
@@ -1281,8 +1272,7 @@ namespace item.ControllerDaemon
 		#region Command Implementation
 		private void Command_ListVars(int SocketID)
 		{
-			string Answer = SUCCESS + "\r\n" + string.Join(" ", VariableList);
-			SendData(SocketID, Answer);
+			SendData(SocketID, SUCCESS + "\r\n" + string.Join(" ", VariableList));
 		}
 
 		private async void Command_GetVariable(int SocketID, uint IlmuSerial, string Variable)
@@ -1496,8 +1486,7 @@ namespace item.ControllerDaemon
 						{
 							//already exists, let existing one connect by failsafe
 
-							int NumberOfConnectedILMUs = GetNumberofConnectedILMUs();
-							if (NumberOfConnectedILMUs > 0)
+							if (GetNumberofConnectedILMUs() > 0)
 							{
 								SendData(SocketID, SUCCESS);
 							}
@@ -1751,8 +1740,7 @@ namespace item.ControllerDaemon
 			IControllerCore core = GetControllerCoreBySerial(IlmuSerial);
 			if (core != null)
 			{
-				var state = core.HasError;
-				if (state) SendData(SocketID, ASYNC + "HASERROR:" + IlmuSerial);
+				if (core.HasError) SendData(SocketID, ASYNC + "HASERROR:" + IlmuSerial);
 				else SendData(SocketID, ASYNC + "NOERROR:" + IlmuSerial);
 			}
 			else
@@ -2024,8 +2012,7 @@ namespace item.ControllerDaemon
 				}
 				else
 				{
-					string Code = core.GetScript();
-					SendData(SocketID, SUCCESS + " uploaded to ILMU: " + IlmuSerial + "\r\n----- SCRIPT START -----\r\n" + Code + "----- SCRIPT END -----");
+					SendData(SocketID, SUCCESS + " uploaded to ILMU: " + IlmuSerial + "\r\n----- SCRIPT START -----\r\n" + core.GetScript() + "----- SCRIPT END -----");
 					core.StartScript();
 				}
 			}

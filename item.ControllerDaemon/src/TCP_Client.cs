@@ -146,12 +146,12 @@ namespace item.ControllerDaemon
 
 
                     if(OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Connected to server [{m_ID.ToString()}]: {ip}:{port}", EventType = LogType.Info });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Connected to server [{m_ID}]: {ip}:{port}", EventType = LogType.Info });
                 }
                 catch(Exception ex)
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Could not connect to server [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Could not connect to server [{m_ID}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
                 }
             }
         }
@@ -188,7 +188,7 @@ namespace item.ControllerDaemon
                         System.Threading.Thread.Sleep(10);
                         m_SockClient.Close();
                         if (OnLogMessage != null)
-                            OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Disconnected from server [{m_ID.ToString()}]" });
+                            OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Disconnected from server [{m_ID}]" });
                     }
                 }
                 catch (Exception) { }
@@ -232,7 +232,7 @@ namespace item.ControllerDaemon
                 catch (Exception ex)
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
                     this.Disconnect();
                 }
             }
@@ -263,7 +263,7 @@ namespace item.ControllerDaemon
                 catch (Exception ex)
                 {
                     if (OnLogMessage != null)
-                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID.ToString()}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
+                        OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Client] Send failed on [{m_ID}]: {ex.Message}", Exception = ex, EventType = LogType.Error });
                     this.Disconnect();
                 }
             }

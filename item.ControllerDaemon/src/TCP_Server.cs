@@ -111,7 +111,7 @@ namespace item.ControllerDaemon
                 listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
 
                 if (OnLogMessage != null)
-                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Listening for clients on port: {m_Port.ToString()}", EventType = LogType.Info });
+                    OnLogMessage(this, new LogMessageEventArgs { Message = $"[TCP Server] Listening for clients on port: {m_Port}", EventType = LogType.Info });
             }
             catch (Exception ex)
             {
