@@ -35,7 +35,7 @@ namespace item.ControllerDaemon
 		private ConcurrentDictionary<int, SocketInfo> Connections = new ConcurrentDictionary<int, SocketInfo>();
 		private Dictionary<EndPoint, DateTime> AccessGranted = new Dictionary<EndPoint, DateTime>();
 		private List<SubscriptionRequestEx> Subscriptions = new List<SubscriptionRequestEx>();
-		private Dictionary<uint, string> ConnectionURL = new Dictionary<uint, string>();
+		private Dictionary<uint, string> ConnectionURLs = new Dictionary<uint, string>();
 		private List<string> VariableList = new List<string>() { "ERRORS", "STATUSWORD", "BETRIEBSART", "MOVEMENTSTATUS", "POSACTUAL", "SPEEDACTUAL", "TORQUEACTUAL", "CURRENTACTUAL", "WIRKLEISTUNGACTUAL", "BLINDSTROMACTUAL", "AXISTYPE", "NAME", "DIGITALINPUTS", "DIGITALOUTPUTS", "TEMPMOTOR", "TEMPLEISTUNG", "TEMPKONDENSATOR", "PRODNOMOTOR", "PRODNOLINEARUNIT", "PRODNOGEARBOX", "PRODNOLIMITSWITCH", "I2TENDSTUFE", "I2TMOTOR", "I2TPFC", "I2TBREMSCHOPPER" };
 
 		//Messages 
@@ -1535,9 +1535,9 @@ namespace item.ControllerDaemon
 				string ConnectURL = "";
 				lock (ConnectionURLLocker)
 				{
-					if (ConnectionURL.ContainsKey(IlmuSerial))
+					if (ConnectionURLs.ContainsKey(IlmuSerial))
 					{
-						ConnectURL = ConnectionURL[IlmuSerial];
+						ConnectURL = ConnectionURLs[IlmuSerial];
 					}
 					else
 					{
@@ -1563,7 +1563,7 @@ namespace item.ControllerDaemon
 
 			lock (ConnectionURLLocker)
 			{
-				ilmus = ConnectionURL.Keys.ToArray();
+				ilmus = ConnectionURLs.Keys.ToArray();
 			}
 			foreach (var i in ilmus)
 			{
@@ -2113,7 +2113,7 @@ namespace item.ControllerDaemon
 			SendDataToAll(ASYNC + "CONNECT:" + Serial + ":" + SUCCESS);
 			lock (ConnectionURLLocker)
 			{
-				ConnectionURL[Serial] = sender.ConnectInfo.ToString();
+				ConnectionURLs[Serial] = sender.ConnectInfo.ToString();
 			}
 
 		}
